@@ -1,4 +1,5 @@
 using Briraria.Delo.Bpm.Services.Logic.AspectLogic;
+using Briraria.Delo.Meetings.Helpers.Rights;
 using Briraria.Delo.Meetings.Middlewares;
 using Briraria.Delo.Meetings.Overrides;
 using Briraria.Delo.Meetings.Services;
@@ -8,6 +9,7 @@ using Briraria.Delo.Meetings.Services.Logic.AspectLogic;
 using Briraria.Delo.Meetings.Services.Logic.Correctors;
 using Briraria.Delo.Meetings.Services.Rights;
 using Briraria.Delo.Meetings.Services.Rights.QueryCheckers;
+using Briraria.Delo.Meetings.Services.Summons;
 using Briraria.Delo.Platform.Storage.Middlewares;
 using Briraria.Delo.Platform.Storage.Services;
 using Briraria.Delo.Platform.Storage.Services.Logic;
@@ -33,7 +35,9 @@ namespace Briraria.Delo.Meetings.Extensions
         /// <returns>Расширяемая коллекция сервисов.</returns>
         public static IServiceCollection AddMtgServices(this IServiceCollection services)
         {
-            // Scoped registrations (this, the blob API and DocRcFromPrjRegistration) get one
+            // MtgClassifMutationLogic reads TechRightMtg.MtgDecisionType, which Init sets.
+            TechRightMtg.Init();
+            // Scoped registrations (this, the blob API, DocRcFromPrjRegistration and the summons service) get one
             // instance per request; the rest are singletons shared across all requests.
             services.AddScoped<IRefFileQueryRightsChecker, RefFileQueryRightsCheckerMtg>();
             // Map-part and logic-type singletons extend shared platform registries, adding the
@@ -51,6 +55,7 @@ namespace Briraria.Delo.Meetings.Extensions
             services.AddSingleton<MutationLogicOrderMapPartBase, MutationLogicOrderMapPartMtg>();
             services.AddSingleton<IRefFileLogicDescriptor, RefFileLogicDescriptorMtg>();
             services.AddScoped<IDocRcFromPrjRegistration, DocRcFromPrjRegistration>();
+            services.AddScoped<IMtgSummonsService, MtgSummonsService>();
             return services;
         }
     }

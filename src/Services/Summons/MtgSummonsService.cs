@@ -1,6 +1,5 @@
 using Briraria.Delo.Meetings.Model;
 using Briraria.Delo.Meetings.Services.Archive;
-using Briraria.Delo.Meetings.Services.Meetings;
 using Briraria.Delo.Platform.Storage.Constants;
 using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Model;
