@@ -1,5 +1,7 @@
 using Briraria.Delo.Platform.Storage.Model;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
+using Microsoft.EntityFrameworkCore.ValueGeneration;
 
 namespace Briraria.Delo.Meetings.Model
 {
@@ -42,13 +44,26 @@ namespace Briraria.Delo.Meetings.Model
             modelBuilder.Entity<MtgMeeting>().Ignore(nameof(MtgMeeting.MtgLinks));
             modelBuilder.Entity<MtgIssue>().Ignore(nameof(MtgIssue.MtgLinks));
             modelBuilder.Entity<MtgParticipant>().Ignore(nameof(MtgParticipant.MtgLinks));
-            modelBuilder.Entity<MtgDecisionType>();
-            modelBuilder.Entity<MtgIssueType>();
+            // Classifier keys come from the sequence that GenerationLogicTypesMtg names, set when saved.
+            modelBuilder.Entity<MtgDecisionType>().Property(t => t.IsnMtgDecisionType).HasValueGenerator<TemporaryKeyGenerator>();
+            modelBuilder.Entity<MtgIssueType>().Property(t => t.IsnMtgIssueType).HasValueGenerator<TemporaryKeyGenerator>();
         }
 
         private static void BelongsTo<TDependent, TPrincipal>(ModelBuilder modelBuilder, string navigation,
             string foreignKey, string inverse = null) where TDependent : class =>
             modelBuilder.Entity<TDependent>().HasOne(typeof(TPrincipal), navigation).WithMany(inverse)
                 .HasForeignKey(foreignKey);
+
+        /// <summary>
+        /// Keys of new records until the save sets them.
+        /// </summary>
+        private class TemporaryKeyGenerator : ValueGenerator<long>
+        {
+            private static long _last;
+
+            public override bool GeneratesTemporaryValues => true;
+
+            public override long Next(EntityEntry entry) => Interlocked.Decrement(ref _last);
+        }
     }
 }
