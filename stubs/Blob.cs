@@ -23,9 +23,14 @@ namespace Briraria.Platform.Storage.Blob
         public long IsnBlob { get; } = isnBlob;
     }
 
-    public class BlobInfo(Handle handle)
+    public class BlobInfo
     {
-        public Handle Handle { get; } = handle;
+        /// <summary>
+        /// The stand-in reads blobs through the Uri alone.
+        /// </summary>
+        public BlobInfo(Handle handle)
+        {
+        }
 
         public DbUri? Uri { get; init; }
 

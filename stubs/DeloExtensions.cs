@@ -38,7 +38,7 @@ namespace Briraria.Delo.Platform.Storage.Extensions
 
         public static void SetDeloContext(this IMiddlewareContext context, User? user = null,
             ExtProtOperationType operationType = default) =>
-            context.DeloContext = new DeloContext { User = user!, OperationType = operationType };
+            context.DeloContext = new DeloContext { User = user! };
     }
 
     public static class DataContextHelperExtensions

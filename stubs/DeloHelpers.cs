@@ -62,7 +62,7 @@ namespace Briraria.Delo.Platform.Storage.Helpers
             new MiddlewareContext
             {
                 CancellationToken = cancellationToken,
-                DeloContext = new DeloContext { User = user, ViewContext = viewContext, OperationType = operationType }
+                DeloContext = new DeloContext { User = user, ViewContext = viewContext }
             };
     }
 

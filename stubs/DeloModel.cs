@@ -69,8 +69,6 @@ namespace Briraria.Delo.Platform.Storage.Model
     /// </summary>
     public interface IRefFilePart : IKeyedEntity
     {
-        long IsnRefFile { get; set; }
-
         IRefFile RefFile { get; set; }
     }
 
@@ -131,7 +129,6 @@ namespace Briraria.Delo.Platform.Storage.Model
     /// </summary>
     public interface IDepartment : IKeyedEntity
     {
-        string Due { get; set; }
         long? IsNode { get; set; }
     }
 

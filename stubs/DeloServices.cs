@@ -34,8 +34,6 @@ namespace Briraria.Delo.Platform.Storage.Services
 
         public object? ViewContext { get; init; }
 
-        public ExtProtOperationType OperationType { get; init; }
-
         public LogicState GetLogicState(string name, object entity) =>
             _logicStates.GetValueOrDefault((name, entity), LogicState.Initialized);
 

@@ -1,6 +1,6 @@
 // Stand-in for the platform's storage core (Briraria.Platform.Storage): keyed entities, business
 // errors, middleware and query contexts, and the host's query entry that applies the registered
-// rights checkers.
+// rights checkers and refuses types that none checks.
 using Briraria.Delo.Platform.Storage.Model;
 using Briraria.Delo.Platform.Storage.Services;
 using Briraria.Delo.Platform.Storage.Services.Rights;
@@ -131,8 +131,9 @@ namespace Briraria.Platform.Storage.Middleware
             }
 
             var item = provider.GetServices<IQueryRightsCheckerMapPart>()
-                .SelectMany(p => p.SupportedTypes).FirstOrDefault(i => i.Types.Contains(typeof(T)));
-            item?.CreateChecker(provider, context.DeloContext?.User).AddRightsCheck(context);
+                .SelectMany(p => p.SupportedTypes).FirstOrDefault(i => i.Types.Contains(typeof(T)))
+                ?? throw new BusinessLogicException($"Нет проверки прав на чтение {typeof(T).Name}");
+            item.CreateChecker(provider, context.DeloContext?.User).AddRightsCheck(context);
             return context.Source;
         }
     }

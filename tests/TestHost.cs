@@ -88,7 +88,7 @@ public sealed class Session(IServiceScope scope, User user) : IDisposable
 
     public async Task<string> FailureAsync() => (await Assert.ThrowsAnyAsync<Exception>(SaveAsync)).Message;
 
-    public Task<List<T>> ReadAsync<T>(QueryContext<T>? context = null) where T : class =>
+    public Task<List<T>> ReadAsync<T>(QueryContext<T> context = null) where T : class =>
         Db.AsQueryable<T>().ToListAsync(Provider, context ?? new QueryContext<T>(Context));
 
     public void Dispose() => scope.Dispose();
