@@ -37,8 +37,8 @@ namespace Briraria.Delo.Meetings.Extensions
         {
             // MtgClassifMutationLogic reads TechRightMtg.MtgDecisionType, which Init sets.
             TechRightMtg.Init();
-            // Scoped registrations (this, the blob API, DocRcFromPrjRegistration and the summons service) get one
-            // instance per request; the rest are singletons shared across all requests.
+            // Scoped registrations (this, the blob API, DocRcFromPrjRegistration and the summons
+            // service) get one instance per request; the rest are singletons shared across all requests.
             services.AddScoped<IRefFileQueryRightsChecker, RefFileQueryRightsCheckerMtg>();
             // Map-part and logic-type singletons extend shared platform registries, adding the
             // meeting module's entries alongside those of other modules.
