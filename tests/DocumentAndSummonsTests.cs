@@ -72,6 +72,9 @@ public class DocumentAndSummonsTests : IDisposable
         SeedLink(first, "Справка", "note.HTML");
         SeedLink(first, "Отчёт.pdf", "report.pdf");
         SeedLink(first, "Данные", "data.xyz");
+        SeedLink(first, "Решение", "decision.docx");
+        SeedLink(first, "Слайды", "slides.pptx");
+        SeedLink(first, "Скан", "scan.png");
         SeedLink(child, "Таблица", "table.xlsx");
         var letter = new RefFile { IsnRefDoc = 900, KindDoc = 3, SendEnabled = 1, Description = "Письмо", Name = "letter.pdf" };
         _host.Seed(letter, new RefFile { IsnRefDoc = 900, KindDoc = 3, Description = "Черновик", Name = "draft.pdf" },
@@ -86,14 +89,16 @@ public class DocumentAndSummonsTests : IDisposable
         var entries = archive.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open(), Encoding.Latin1).ReadToEnd());
         Assert.Equal(new[]
         {
-            "Вопрос №1/Данные", "Вопрос №1/Отчёт.pdf", "Вопрос №1/Справка.pdf", "Вопрос №1/Устав.docx",
+            "Вопрос №1/Данные", "Вопрос №1/Отчёт.pdf", "Вопрос №1/Решение.pdf", "Вопрос №1/Скан.pdf",
+            "Вопрос №1/Слайды.pdf", "Вопрос №1/Справка.pdf", "Вопрос №1/Устав.docx",
             "Вопрос №2/Вопрос №2.3/Таблица.pdf", "Вопрос №2/Письмо.pdf"
-        }, entries.Keys.Order());
+        }.Order(), entries.Keys.Order());
         Assert.Equal("<p>charter.docx</p>", entries["Вопрос №1/Устав.docx"]);
         Assert.Equal("<p>data.xyz</p>", entries["Вопрос №1/Данные"]);
         Assert.Equal("<p>report.pdf</p>", entries["Вопрос №1/Отчёт.pdf"]);
         Assert.Equal("%PDF-1.4 letter", entries["Вопрос №2/Письмо.pdf"]);
-        foreach (var converted in new[] { "Вопрос №1/Справка.pdf", "Вопрос №2/Вопрос №2.3/Таблица.pdf" })
+        foreach (var converted in new[] { "Вопрос №1/Справка.pdf", "Вопрос №1/Решение.pdf", "Вопрос №1/Слайды.pdf",
+                     "Вопрос №1/Скан.pdf", "Вопрос №2/Вопрос №2.3/Таблица.pdf" })
             Assert.Matches(@"^%PDF-1\.\d\n(.|\n)*%%EOF\n$", entries[converted]);
     }
 
