@@ -205,5 +205,26 @@ public class MeetingSaveTests : IDisposable
         }
     }
 
+    [Fact]
+    public async Task DeletingAMeetingWhoseResponsibleWasRemovedRestsOnTheChairman()
+    {
+        var meeting = WithChairman(Meetings.New());
+        _host.Seed(meeting);
+        foreach (var (isn, editDue, allowed) in new[] { (1, "0.3.", false), (2, "0.1.2.", true) })
+        {
+            var user = Users.Of(isn, "0.1.");
+            _host.Grant(user, AbsoluteRightDelo.ViewEvents, "0.");
+            _host.Grant(user, AbsoluteRightDelo.EditEvents, editDue);
+            using var session = _host.Open(user);
+            session.Db.Remove((await session.Db.FindAsync<MtgMeeting>(meeting.IsnMtgMeeting))!);
+            if (allowed)
+                await session.SaveAsync();
+            else
+                await session.RefusedAsync("MTG_MEETING_NO_DELETE_RIGHT");
+        }
+        using var check = _host.Open(Users.Of(0, "0."));
+        Assert.Empty(check.Db.Set<MtgMeeting>());
+    }
+
     public void Dispose() => _host.Dispose();
 }

@@ -228,9 +228,9 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
                 // EditEvents right for the responsible participant's code or, failing that, the
                 // chairman's.
                 var participants = await DataContextHelper.GetCollectionAsync(MtgMeeting, p => p.MtgParticipants, cancellationToken);
-                var responsibleDue = participants.First(p => p.RoleType == MtgParticipantRoleType.Responsible).DueDl;
-                // A chairman is optional. When there is none, an empty code is passed, and the
-                // decision rests on the responsible participant's code.
+                // A responsible participant may have been removed and a chairman is optional. A
+                // missing one passes an empty code, and the decision rests on the other's code.
+                var responsibleDue = participants.FirstOrDefault(p => p.RoleType == MtgParticipantRoleType.Responsible)?.DueDl ?? string.Empty;
                 var chairmanDue = participants.FirstOrDefault(p => p.RoleType == MtgParticipantRoleType.Chairman)?.DueDl ?? string.Empty;
 
                 var hasRights = await UserRightsHelperService.HasDeloRightForAsync(AbsoluteRightDelo.EditEvents, responsibleDue, cancellationToken);
