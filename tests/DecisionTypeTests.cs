@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Job 4: the decision and issue type classifiers.
+/// The decision and issue type classifiers.
 /// </summary>
 public class DecisionTypeTests : IDisposable
 {

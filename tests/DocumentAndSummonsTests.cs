@@ -13,7 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Jobs 8 and 9: registering a document from a project, and the summons archive.
+/// Registering a document from a project, and the summons archive.
 /// </summary>
 public class DocumentAndSummonsTests : IDisposable
 {

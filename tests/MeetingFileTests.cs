@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Job 5: files of meetings (type 11), their signatures and access entries, and their rights.
+/// Files of meetings (type 11), their signatures and access entries, and their rights.
 /// </summary>
 public class MeetingFileTests : IDisposable
 {

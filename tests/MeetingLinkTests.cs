@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Job 3: links of meetings, issues and participants.
+/// Links of meetings, issues and participants.
 /// </summary>
 public class MeetingLinkTests : IDisposable
 {

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Job 2: saving a meeting and its parts through the host's save entry.
+/// Saving a meeting and its parts through the host's save entry.
 /// </summary>
 public class MeetingSaveTests : IDisposable
 {

@@ -12,7 +12,7 @@ using Briraria.Platform.Storage.Middleware;
 namespace Briraria.Delo.Meetings.Tests;
 
 /// <summary>
-/// Jobs 6 and 7: reads through the host's query entry, and the opinion signature download.
+/// Reads through the host's query entry, and the opinion signature download.
 /// </summary>
 public class ReadingTests : IDisposable
 {
