@@ -1,3 +1,4 @@
+using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Extensions;
 using Briraria.Delo.Meetings.Model;
 using Briraria.Delo.Platform.Storage.Constants;
@@ -19,13 +20,12 @@ namespace Briraria.Delo.Meetings.Services
     internal class RefFileLogicDescriptorMtg : IRefFileLogicDescriptor
     {
         /// <summary>
-        /// The name RefFileMtg maps to file type 11, the same code tested in
-        /// CreateSecurityServiceAsync and used in the meeting corrector entry; all three must
-        /// change together.
+        /// The name RefFileMtg maps to the meetings' file type, the one tested in
+        /// CreateSecurityServiceAsync and used in the meeting corrector entry.
         /// </summary>
         private static readonly Dictionary<string, long> _map = new()
         {
-            { "RefFileMtg", 11L }
+            { "RefFileMtg", RefFileTypeMtg.RefFileMtg }
         };
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace Briraria.Delo.Meetings.Services
         /// </summary>
         private static readonly Dictionary<Type, RefFilePolymorphicCorrectorInfo> _info = new Dictionary<Type, RefFilePolymorphicCorrectorInfo>
             {
-                { typeof(IMtgMeeting), new RefFilePolymorphicCorrectorInfo(nameof(IRefFileMtg.IsnMtgMeeting), 11L, null) },
+                { typeof(IMtgMeeting), new RefFilePolymorphicCorrectorInfo(nameof(IRefFileMtg.IsnMtgMeeting), RefFileTypeMtg.RefFileMtg, null) },
             };
 
         public Dictionary<string, long> Map => _map;
@@ -44,7 +44,7 @@ namespace Briraria.Delo.Meetings.Services
             // Any file type other than 11 gets null, meaning this descriptor supplies no security
             // service for it.
             RefFileSecurityServiceBase? service = null;
-            if (refFile.RefFileType == 11L)
+            if (refFile.RefFileType == RefFileTypeMtg.RefFileMtg)
             {
                 // An attached Owner is cast straight to IMtgMeeting without loading it again;
                 // otherwise the meeting is loaded by IsnObject.

@@ -1,3 +1,4 @@
+using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Services.Logic.MutationLogic;
 using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Model;
@@ -32,7 +33,7 @@ internal class MutationLogicMapPartMtg : IMutationLogicMapPart
             MtgClassifMutationLogic.SupportedTypes.Keys),
 
         new MutationLogicMapPartItem(
-            obj => ((IRefFile)obj).RefFileType == 11L
+            obj => ((IRefFile)obj).RefFileType == RefFileTypeMtg.RefFileMtg
                 ? typeof(RefFileMtgMutationLogic)
                 : typeof(DeniedMutationLogic),
             typeof(IRefFile)),
@@ -40,7 +41,7 @@ internal class MutationLogicMapPartMtg : IMutationLogicMapPart
         new MutationLogicMapPartItem(
             async (obj, dch, ct) => 
                 (await dch.GetEntityFromReferenceAsync<IRefFileEds, IRefFile>(
-                    (IRefFileEds)obj, p => p.RefFile, ct, CacheUse.Allow)).RefFileType == 11L
+                    (IRefFileEds)obj, p => p.RefFile, ct, CacheUse.Allow)).RefFileType == RefFileTypeMtg.RefFileMtg
                 ? typeof(RefFileEdsMtgMutationLogic) 
                 : typeof(DeniedMutationLogic),
             typeof(IRefFileEds)),
@@ -48,7 +49,7 @@ internal class MutationLogicMapPartMtg : IMutationLogicMapPart
         new MutationLogicMapPartItem(
             async (obj, dch, ct) => 
                 (await dch.GetEntityFromReferenceAsync<IRefFileAccess, IRefFile>(
-                    (IRefFileAccess)obj, p => p.RefFile, ct, CacheUse.Allow)).RefFileType == 11L
+                    (IRefFileAccess)obj, p => p.RefFile, ct, CacheUse.Allow)).RefFileType == RefFileTypeMtg.RefFileMtg
                     ? typeof(RefFileAccessMtgMutationLogic)
                     : typeof(DeniedMutationLogic),
             typeof(IRefFileAccess))

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Model;
 using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Services;
@@ -61,7 +62,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.AspectLogic
                         IKeyedEntity mtgMeeting = null;
                         // Only files of type 11 are numbered among a meeting's files. Every other
                         // type gets no siblings.
-                        if (refFile.RefFileType == 11)
+                        if (refFile.RefFileType == RefFileTypeMtg.RefFileMtg)
                         {
                             parentObjKey = nameof(IMtgMeeting.IsnMtgMeeting);
                             // The in-memory owner is preferred, so a meeting not yet saved can
@@ -91,7 +92,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.AspectLogic
                         // This third delegate yields false for meeting files (type 11) and true
                         // for all others.
                         var refFile = (IRefFile)entry.Entity;
-                        if (refFile.RefFileType == 11)
+                        if (refFile.RefFileType == RefFileTypeMtg.RefFileMtg)
                             return false;
 
                         return true;

@@ -1,3 +1,4 @@
+using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Model;
 using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Model;
@@ -37,7 +38,7 @@ public class RefFileQueryRightsCheckerMtg : IRefFileQueryRightsChecker
     {
         var user = context.GetDeloContext().User;
         // Any other file type is refused, and the query source is left as it was.
-        if (refFileType != 11L)
+        if (refFileType != RefFileTypeMtg.RefFileMtg)
             return false;
         // Modifies the query inside paging with an identity function; if the source is not an
         // IRefFile query, Source becomes null.
