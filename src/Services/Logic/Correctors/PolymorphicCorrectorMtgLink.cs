@@ -25,10 +25,10 @@ namespace Briraria.Delo.Meetings.Services.Logic.Correctors
             }
 
             var entity = (IKeyedEntity)entry.Entity;
-            var myInterface = entity.GetDataContextMainInterface();
-            var mtgLinkKeysValue = MtgMeetingMutationLogic.MtgLinkKeys[myInterface];
-            // Item1 names the owner key property. A null key becomes 0.
-            var isnOwner = ((long?)entity[mtgLinkKeysValue.Item1]).GetValueOrDefault();
+            var mainInterface = entity.GetDataContextMainInterface();
+            var mtgLinkKeysValue = MtgMeetingMutationLogic.MtgLinkKeys[mainInterface];
+            // KeyName names the owner key property. A null key becomes 0.
+            var isnOwner = ((long?)entity[mtgLinkKeysValue.KeyName]).GetValueOrDefault();
 
             foreach (var link in (IEnumerable<IMtgLink>)entity["MtgLinks"])
             {
@@ -36,7 +36,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.Correctors
                 // untouched pairs are not marked modified.
                 if (dataContextHelper.DataContext.Entry(entity).State.HasAnyChange() || dataContextHelper.DataContext.Entry(link).State.HasAnyChange())
                 {
-                    link.OwnerKind = mtgLinkKeysValue.Item2;
+                    link.OwnerKind = mtgLinkKeysValue.OwnerKind;
                     link.IsnOwner = isnOwner;
                     link.Owner = entity;
                 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Extensions;
 using Briraria.Delo.Meetings.Helpers;
 using Briraria.Delo.Meetings.Model;
@@ -44,11 +45,11 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
         /// Each link owner type maps to its key property name and the OwnerKind value stored on
         /// links.
         /// </summary>
-        public static readonly Dictionary<Type, (string Name, string Owner)> MtgLinkKeys = new()
+        public static readonly Dictionary<Type, (string KeyName, string OwnerKind)> MtgLinkKeys = new()
         {
-            [typeof(IMtgMeeting)] = ("IsnMtgMeeting", "meeting"),
-            [typeof(IMtgIssue)] = ("IsnMtgIssue", "issue"),
-            [typeof(IMtgParticipant)] = ("IsnMtgParticipant", "participant")
+            [typeof(IMtgMeeting)] = ("IsnMtgMeeting", MtgLinkOwnerKind.Meeting),
+            [typeof(IMtgIssue)] = ("IsnMtgIssue", MtgLinkOwnerKind.Issue),
+            [typeof(IMtgParticipant)] = ("IsnMtgParticipant", MtgLinkOwnerKind.Participant)
         };
 
         /// <summary>
@@ -72,7 +73,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
 
             // The links are loaded by the meeting's key with owner kind "meeting", so protocol and
             // programme links must belong to the meeting itself.
-            var mtgLinkList = await DataContextHelper.GetMtgLinkListAsync(MtgMeeting, "IsnMtgMeeting", "meeting", cancellationToken);
+            var mtgLinkList = await DataContextHelper.GetMtgLinkListAsync(MtgMeeting, "IsnMtgMeeting", MtgLinkOwnerKind.Meeting, cancellationToken);
             if (!mtgLinkList.Any(p => p.KindLink == "protocol" || p.KindLink == "program"))
                 throw ErrorHelperMtg.CommonBusinessError<BusinessLogicException>("MTG_LINK_PROTOCOL_PROGRAM_EMPTY");
 
@@ -312,7 +313,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
                     }
                 }
             }
-            else if (entityEntry.Entity is IMtgLink mtgLink && mtgLink.OwnerKind == "issue")
+            else if (entityEntry.Entity is IMtgLink mtgLink && mtgLink.OwnerKind == MtgLinkOwnerKind.Issue)
             {
                 if (entityEntry.State.IsAddOrUpdate())
                 {
@@ -343,13 +344,13 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
                 // still runs.
                 switch (mtgLink.OwnerKind)
                 {
-                    case "meeting":
+                    case MtgLinkOwnerKind.Meeting:
                         mtgLink.IsnOwner = ((IMtgMeeting)mtgLink.Owner).IsnMtgMeeting;
                         break;
-                    case "issue":
+                    case MtgLinkOwnerKind.Issue:
                         mtgLink.IsnOwner = ((IMtgIssue)mtgLink.Owner).IsnMtgIssue;
                         break;
-                    case "participant":
+                    case MtgLinkOwnerKind.Participant:
                         mtgLink.IsnOwner = ((IMtgParticipant)mtgLink.Owner).IsnMtgParticipant;
                         break;
                 }
