@@ -21,9 +21,9 @@ namespace Briraria.Delo.Meetings.Services.Archive
             _fileDeleteHelperService = fileDeleteHelperService;
 
         /// <summary> Создаёт новый архив </summary>
-        public static ZipArchiveBuilder Create(FileDeleteHelperService _fileDeleteHelperService)
+        public static ZipArchiveBuilder Create(FileDeleteHelperService fileDeleteHelperService)
         {
-            var builder = new ZipArchiveBuilder(_fileDeleteHelperService);
+            var builder = new ZipArchiveBuilder(fileDeleteHelperService);
             builder.CreateTempDir();
             return builder;
         }
