@@ -102,7 +102,7 @@ namespace Briraria.Delo.Meetings.Extensions
             // OwnerKind selects which entity IsnOwner points to, so an empty value makes the link
             // unresolvable.
             if (string.IsNullOrEmpty(mtgLink.OwnerKind))
-                throw new System.InvalidOperationException($"Invalid state of MtgLink. OwnerKind is empty.");
+                throw new System.InvalidOperationException("Invalid state of MtgLink. OwnerKind is empty.");
 
             IMtgMeeting res = null;
 

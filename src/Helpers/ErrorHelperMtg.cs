@@ -28,7 +28,7 @@ namespace Briraria.Delo.Meetings.Helpers
             // E must expose a public constructor taking a single string message, otherwise
             // Activator.CreateInstance throws at run time.
             var exception = (E)Activator.CreateInstance(typeof(E), message);
-            ((Exception)exception).SetCode(key);
+            exception.SetCode(key);
             // The key is attached as the error code, so callers can match on the key rather than
             // the localized text.
             return exception;

@@ -71,9 +71,8 @@ public class MtgSummonsService : IMtgSummonsService
             await SaveIssueAsync(zipBuilder, node);
         }
 
-        var result = new FileStreamResult(zipBuilder.Compress(), "Application/zip")
+        return new FileStreamResult(zipBuilder.Compress(), "Application/zip")
         {FileDownloadName = zipName};
-        return result;
     }
 
     private async Task SaveIssueAsync(ZipArchiveBuilder zipBuilder, IssueTreeNode node)
@@ -280,12 +279,11 @@ public class MtgSummonsService : IMtgSummonsService
 
         // Only items without a parent become roots. An item whose parent id points outside this
         // meeting is neither a root nor anyone's child, so it is left out of the archive.
-        var result =
+        return
             linksByIssue
                 .Where(x => !x.Key.IsnParentIssue.HasValue)
                 .Select(x => CreateIssueTree(linksByIssue, x.Key))
                 .ToArray();
-        return result;
     }
 
     private static IssueTreeNode CreateIssueTree(

@@ -4,7 +4,6 @@ using Briraria.Platform.Storage.Blob;
 using Briraria.Platform.Storage.Blob.Web.Services;
 using System;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Briraria.Delo.Meetings.Helpers;
 using Briraria.Delo.Platform.Storage.Model;
@@ -26,7 +25,7 @@ namespace Briraria.Delo.Meetings.Services.Blob.BusinessBlobApis
         /// </summary>
         public MtgOpinionBusinessBlobApi(IMtgContext mtgContext, IDataContext dataContext,
             IMimeMappingService mimeMappingService, IServiceProvider serviceProvider) :
-            base(mimeMappingService, (Expression<Func<IMtgOpinion, Handle>>)(mtgOpinion => mtgOpinion.SignContents))
+            base(mimeMappingService, mtgOpinion => mtgOpinion.SignContents)
         {
             _dataContext = dataContext;
             _mtgContext = mtgContext;
@@ -36,7 +35,7 @@ namespace Briraria.Delo.Meetings.Services.Blob.BusinessBlobApis
         /// <summary>
         /// An opinion with no Sign id has no blob to serve.
         /// </summary>
-        protected override bool IsNullHandle(IMtgOpinion mtgOpinion) => !(mtgOpinion.Sign.HasValue);
+        protected override bool IsNullHandle(IMtgOpinion mtgOpinion) => !mtgOpinion.Sign.HasValue;
 
         protected override async Task<IMtgOpinion> GetEntityAsync(
             BlobLoadClientHandle clientHandle,

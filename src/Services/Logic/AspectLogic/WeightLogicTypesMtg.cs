@@ -67,7 +67,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.AspectLogic
                             parentObjKey = nameof(IMtgMeeting.IsnMtgMeeting);
                             // The in-memory owner is preferred, so a meeting not yet saved can
                             // still be used.
-                            if (refFile.MainOwner != null && refFile.MainOwner is IMtgMeeting meeting)
+                            if (refFile.MainOwner is IMtgMeeting meeting)
                             {
                                 mtgMeeting = meeting;
                             }

@@ -52,8 +52,6 @@ public class MtgQueryRightsChecker : BaseQueryRightsChecker
             return;
         }
 
-        var mtgContext = (IMtgContext) DataContext;
-
         switch (context.Source)
         {
             case IQueryable<IMtgMeeting> meetingQuery:

@@ -1,6 +1,5 @@
 using Briraria.Delo.Meetings.Constants;
 using Briraria.Delo.Meetings.Model;
-using Briraria.Delo.Platform.Storage.Extensions;
 using Briraria.Delo.Platform.Storage.Model;
 using Briraria.Delo.Platform.Storage.Services.Rights.QueryCheckers;
 using Briraria.Platform.Storage.Extensions;
@@ -36,7 +35,6 @@ public class RefFileQueryRightsCheckerMtg : IRefFileQueryRightsChecker
 
     public bool CheckRights<T>(QueryContext<T> context, long refFileType)
     {
-        var user = context.GetDeloContext().User;
         // Any other file type is refused, and the query source is left as it was.
         if (refFileType != RefFileTypeMtg.RefFileMtg)
             return false;
