@@ -18,6 +18,8 @@ using Briraria.Delo.Platform.Storage.Services.Logic.MutationLogic;
 using Briraria.Platform.Storage;
 using Briraria.Platform.Storage.Exceptions;
 using Briraria.Platform.Storage.Middleware;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 
 namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
 {
@@ -80,10 +82,10 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
             DeloContext.SetLogicState("MtgMeeting_MtgLinkProtocolOrProgram", MtgMeeting, Platform.Storage.Constants.LogicState.Completed);
         }
 
-        protected override async Task ApplyPreLogicAsync(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entityEntry, CancellationToken cancellationToken = default)
+        protected override async Task ApplyPreLogicAsync(EntityEntry entityEntry, CancellationToken cancellationToken = default)
         {
             if ((entityEntry.Entity is IMtgLink || entityEntry.Entity is IMtgMeeting) &&
-                entityEntry.State == Microsoft.EntityFrameworkCore.EntityState.Added)
+                entityEntry.State == EntityState.Added)
             {
                 // Added links and meetings are recorded as base entries with their original and
                 // current values. ApplyLogicReverseAsync picks the first such entry after the
@@ -192,11 +194,11 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
             }
         }
 
-        protected override async Task CheckRightsAsync(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entityEntry, CancellationToken cancellationToken = default)
+        protected override async Task CheckRightsAsync(EntityEntry entityEntry, CancellationToken cancellationToken = default)
         {
             // Так как IsnMtgMeeting может быть установлен при добавлении,
             // то нужно соблюсти условия для добавления
-            if (entityEntry.State == Microsoft.EntityFrameworkCore.EntityState.Added)
+            if (entityEntry.State == EntityState.Added)
             {
                 // A new meeting has no stored rights to check yet, so adding one is never blocked
                 // here.
@@ -223,7 +225,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
             // Для мероприятий нужно установить минимальные права на удаления,
             // иначе получится, что любой авторизированный пользователь может удалить
             // собрание (если имеет право на чтение).
-            if (entityEntry.Entity is IMtgMeeting && entityEntry.State == Microsoft.EntityFrameworkCore.EntityState.Deleted)
+            if (entityEntry.Entity is IMtgMeeting && entityEntry.State == EntityState.Deleted)
             {
                 // Read rights alone would let any reader delete a meeting. Deleting needs the
                 // EditEvents right for the responsible participant's code or, failing that, the
@@ -252,7 +254,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
             }
         }
 
-        protected override async Task ApplyPostLogicAsync(Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry entityEntry, CancellationToken cancellationToken = default)
+        protected override async Task ApplyPostLogicAsync(EntityEntry entityEntry, CancellationToken cancellationToken = default)
         {
             if (entityEntry.Entity is IMtgMeeting)
             {
@@ -322,7 +324,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
 
                 // The protocol or programme rule applies only when an annex is added. Updates and
                 // deletes of annexes are not rechecked.
-                if (entityEntry.State == Microsoft.EntityFrameworkCore.EntityState.Added && mtgLink.KindLink == "annex")
+                if (entityEntry.State == EntityState.Added && mtgLink.KindLink == "annex")
                 {
                     await CheckMtgLinkProtocolOrProgramAsync(cancellationToken);
                 }
@@ -363,7 +365,7 @@ namespace Briraria.Delo.Meetings.Services.Logic.MutationLogic
             // Ищем добавленное мероприятие
             if (logicEntry != null
                 && logicEntry.Entity is IMtgMeeting
-                && logicEntry.State == Microsoft.EntityFrameworkCore.EntityState.Added)
+                && logicEntry.State == EntityState.Added)
             {
                 // The collection is read cache-first, so participants already in memory for the
                 // new meeting are seen without another query.
