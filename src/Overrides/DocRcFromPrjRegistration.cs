@@ -19,7 +19,7 @@ namespace Briraria.Delo.Meetings.Overrides
             _dataContextHelper = dataContextHelper;
 
         /// <summary>
-        /// Moves the project's meeting links of owner kind 7 onto the registered document.
+        /// Moves the project's meeting links (document kind 7) onto the registered document.
         /// </summary>
         public async Task ProcessAsync(IDocRc docRc, IPrjRc prjRc, IMiddlewareContext context)
         {
